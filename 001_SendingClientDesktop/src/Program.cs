@@ -1,0 +1,39 @@
+using Avalonia;
+using Microsoft.Extensions.DependencyInjection;
+using Sending.Client.Services;
+using Sending.Common.Audio;
+
+namespace Sending.Client.Desktop;
+
+class Program
+{
+    // Initialization code. Don't use any Avalonia, third-party APIs or any
+    // SynchronizationContext-reliant code before AppMain is called: things aren't initialized
+    // yet and stuff might break.
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        // Registration runs before the Avalonia app is built and started.
+        App.ConfigureServices(services =>
+        {
+            // One client data service instance is shared by all consumers.
+            services.AddSingleton<IClientDataService, ClientDataService>();
+            services.AddTransient<IAudioCapture>(_ => new SoundFlowCapture());
+            services.AddTransient<IAudioPlayback>(_ => new SoundFlowPlayback());
+            // The manager is a singleton but gets factories, so each call resolves a new transient
+            // capture or playback instance instead of holding one for the app's life.
+            services.AddSingleton<IAudioDeviceManager>(sp => new AudioDeviceManager(
+                () => sp.GetRequiredService<IAudioCapture>(),
+                () => sp.GetRequiredService<IAudioPlayback>()));
+        });
+        BuildAvaloniaApp()
+            .StartWithClassicDesktopLifetime(args);
+    }
+
+    // Avalonia configuration, don't remove; also used by visual designer.
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .WithInterFont()
+            .LogToTrace();
+}
