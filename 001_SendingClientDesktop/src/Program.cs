@@ -14,20 +14,25 @@ class Program
     public static void Main(string[] args)
     {
         // Registration runs before the Avalonia app is built and started.
-        App.ConfigureServices(services =>
-        {
-            // One client data service instance is shared by all consumers.
-            services.AddSingleton<IClientDataService, ClientDataService>();
-            services.AddTransient<IAudioCapture>(_ => new SoundFlowCapture());
-            services.AddTransient<IAudioPlayback>(_ => new SoundFlowPlayback());
-            // The manager is a singleton but gets factories, so each call resolves a new transient
-            // capture or playback instance instead of holding one for the app's life.
-            services.AddSingleton<IAudioDeviceManager>(sp => new AudioDeviceManager(
-                () => sp.GetRequiredService<IAudioCapture>(),
-                () => sp.GetRequiredService<IAudioPlayback>()));
-        });
+        App.ConfigureServices(RegisterServices);
         BuildAvaloniaApp()
             .StartWithClassicDesktopLifetime(args);
+    }
+
+    /// <summary>
+    /// The app's registrations, kept apart from Main so tests build the app with the same ones.
+    /// </summary>
+    internal static void RegisterServices(IServiceCollection services)
+    {
+        // One client data service instance is shared by all consumers.
+        services.AddSingleton<IClientDataService, ClientDataService>();
+        services.AddTransient<IAudioCapture>(_ => new SoundFlowCapture());
+        services.AddTransient<IAudioPlayback>(_ => new SoundFlowPlayback());
+        // The manager is a singleton but gets factories, so each call resolves a new transient
+        // capture or playback instance instead of holding one for the app's life.
+        services.AddSingleton<IAudioDeviceManager>(sp => new AudioDeviceManager(
+            () => sp.GetRequiredService<IAudioCapture>(),
+            () => sp.GetRequiredService<IAudioPlayback>()));
     }
 
     // Avalonia configuration, don't remove; also used by visual designer.

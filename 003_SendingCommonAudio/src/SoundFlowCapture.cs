@@ -113,7 +113,7 @@ public sealed class SoundFlowCapture : IAudioCapture
     {
         // Ignores callbacks from other capabilities, and any that arrive before Start has
         // allocated buffers or set a callback.
-        if (capability != Capability.Recording || _callback == null || _accumBuffer == null) return;
+        if (capability != Capability.Record || _callback == null || _accumBuffer == null) return;
 
         var remaining = samples;
         while (remaining.Length > 0)
