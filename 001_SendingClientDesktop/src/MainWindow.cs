@@ -26,9 +26,9 @@ public sealed class MainWindow : Window
             Children =
             {
                 new TextBlock { Text = "Input device" },
-                CreatePicker("InputDevices", deviceManager.GetInputDevices(), settings.InputDeviceId, id => settings.InputDeviceId = id),
+                CreatePicker(deviceManager.GetInputDevices(), settings.InputDeviceId, id => settings.InputDeviceId = id),
                 new TextBlock { Text = "Output device" },
-                CreatePicker("OutputDevices", deviceManager.GetOutputDevices(), settings.OutputDeviceId, id => settings.OutputDeviceId = id),
+                CreatePicker(deviceManager.GetOutputDevices(), settings.OutputDeviceId, id => settings.OutputDeviceId = id),
             }
         };
     }
@@ -37,11 +37,10 @@ public sealed class MainWindow : Window
     /// Preselects the stored device, else the default one, before listening, so only a user's
     /// pick is stored.
     /// </summary>
-    private static ComboBox CreatePicker(string name, IReadOnlyList<AudioDevice> devices, string? selectedId, Action<string> store)
+    private static ComboBox CreatePicker(IReadOnlyList<AudioDevice> devices, string? selectedId, Action<string> store)
     {
         var picker = new ComboBox
         {
-            Name = name,
             ItemsSource = devices,
             DisplayMemberBinding = new Binding(nameof(AudioDevice.Name)),
             HorizontalAlignment = HorizontalAlignment.Stretch,
