@@ -28,11 +28,12 @@ class Program
         services.AddSingleton<IClientDataService, ClientDataService>();
         services.AddTransient<IAudioCapture>(_ => new SoundFlowCapture());
         services.AddTransient<IAudioPlayback>(_ => new SoundFlowPlayback());
-        // The manager is a singleton but gets factories, so each call resolves a new transient
-        // capture or playback instance instead of holding one for the app's life.
-        services.AddSingleton<IAudioDeviceManager>(sp => new AudioDeviceManager(
-            () => sp.GetRequiredService<IAudioCapture>(),
-            () => sp.GetRequiredService<IAudioPlayback>()));
+        // The manager is a singleton but gets factories, so each call makes a new capture or
+        // playback instance and disposes it; resolved from the root provider, each would be kept
+        // until exit.
+        services.AddSingleton<IAudioDeviceManager>(_ => new AudioDeviceManager(
+            () => new SoundFlowCapture(),
+            () => new SoundFlowPlayback()));
     }
 
     // Avalonia configuration, don't remove; also used by visual designer.

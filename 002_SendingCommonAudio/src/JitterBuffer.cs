@@ -31,16 +31,24 @@ public sealed class JitterBuffer
                 _nextExpectedSequence = sequence;
                 _synchronized = true;
             }
-            else if (sequence > _nextExpectedSequence + (uint)_maxBufferFrames)
+            // A jump beyond the buffer's reach either way, such as a sender that restarts its
+            // numbering, resynchronizes on the new sequence.
+            else if (sequence > _nextExpectedSequence + (uint)_maxBufferFrames
+                || sequence + (uint)_maxBufferFrames < _nextExpectedSequence)
             {
                 _buffer.Clear();
                 _nextExpectedSequence = sequence;
                 _playbackStarted = false;
             }
+            // A frame whose turn has passed would never be played or removed, so it is dropped.
+            else if (sequence < _nextExpectedSequence)
+            {
+                return;
+            }
 
             // Capacity is enforced by dropping the lowest sequence, even if it is the next one
-            // due.
-            if (_buffer.Count >= _maxBufferFrames)
+            // due; a duplicate only overwrites its entry and drops nothing.
+            if (_buffer.Count >= _maxBufferFrames && !_buffer.ContainsKey(sequence))
             {
                 var oldestKey = _buffer.Keys.First();
                 _buffer.Remove(oldestKey);

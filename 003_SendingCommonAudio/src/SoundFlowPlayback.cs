@@ -95,8 +95,10 @@ public sealed class SoundFlowPlayback : IAudioPlayback
     {
         // Stop is a no-op unless Start completed, which makes repeated calls harmless.
         if (!_started) return;
-        // Teardown runs from the player to the queue to the device, the reverse of setup, so
-        // nothing reads a disposed queue.
+        // The device stops first, so no callback mixes the player or reads the queue while they
+        // are disposed; teardown then runs from the player to the queue to the device.
+        if (_playbackDevice is { IsRunning: true })
+            _playbackDevice.Stop();
         if (_player != null)
         {
             _player.Stop();
@@ -110,8 +112,6 @@ public sealed class SoundFlowPlayback : IAudioPlayback
         }
         if (_playbackDevice != null)
         {
-            if (_playbackDevice.IsRunning)
-                _playbackDevice.Stop();
             _playbackDevice.Dispose();
             _playbackDevice = null;
         }

@@ -69,6 +69,11 @@ public sealed class AudioTests
         buffer.Push(9, Frame(9));
         Assert.Equal(8, buffer.Pull()![0]);
         Assert.Equal(9, buffer.Pull()![0]);
+
+        // A frame that arrives after its turn must not hold back the skip to a large gap.
+        buffer.Push(7, Frame(7));
+        buffer.Push(20, Frame(20));
+        Assert.Equal(20, buffer.Pull()![0]);
     }
 
     [Fact]
@@ -85,6 +90,11 @@ public sealed class AudioTests
         Assert.Null(buffer.Pull());
         buffer.Push(101, Frame(101));
         Assert.Equal(100, buffer.Pull()![0]);
+
+        // A sender that restarts its numbering lower is followed, not waited for.
+        buffer.Push(0, Frame(0));
+        buffer.Push(1, Frame(1));
+        Assert.Equal(0, buffer.Pull()![0]);
     }
 
     [Fact]
