@@ -1,4 +1,3 @@
-using Sending.Common.Audio;
 using SoundFlow.Abstracts;
 using SoundFlow.Abstracts.Devices;
 using SoundFlow.Backends.MiniAudio;

@@ -1,5 +1,4 @@
 using System.Reflection;
-using Semver;
 
 namespace Sending.Common.Core.Protocol;
 
