@@ -42,8 +42,7 @@ public static class SendingConstants
     {
         // Informational versions may carry suffixes such as "+commit", which the Any style
         // tolerates.
-        var attr = CustomAttributeExtensions.GetCustomAttribute<AssemblyInformationalVersionAttribute>(
-            Assembly.GetExecutingAssembly());
+        var attr = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>();
 
         if (attr is not null)
         {
