@@ -28,9 +28,6 @@ public static class E2EEKeyExchange
     public static (ECDiffieHellman KeyPair, byte[] PublicKey) GenerateEphemeralKeyPair()
     {
         var keyPair = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        // The result is discarded; the public key is exported below from the raw parameters
-        // instead.
-        keyPair.PublicKey.ExportSubjectPublicKeyInfo();
 
         // Export as uncompressed point (0x04 || X[32] || Y[32])
         var parameters = keyPair.ExportParameters(false);
