@@ -18,7 +18,7 @@ public sealed class OpusCodec : IVoiceCodec
 
     public OpusCodec(int bitrate = 96_000, int complexity = 10)
     {
-        _encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+        _encoder = OpusCodecFactory.CreateEncoder(SampleRate, Channels, OpusApplication.OPUS_APPLICATION_VOIP);
         _encoder.Bitrate = bitrate;
         _encoder.Complexity = complexity;
         _encoder.SignalType = OpusSignal.OPUS_SIGNAL_VOICE;
@@ -27,7 +27,7 @@ public sealed class OpusCodec : IVoiceCodec
         _encoder.UseInbandFEC = true;
         _encoder.PacketLossPercent = 2;
 
-        _decoder = OpusCodecFactory.CreateDecoder(48000, 1);
+        _decoder = OpusCodecFactory.CreateDecoder(SampleRate, Channels);
     }
 
     public byte[] Encode(ReadOnlySpan<short> pcm)
